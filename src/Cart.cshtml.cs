@@ -1,0 +1,11 @@
+using Microsoft.AspNetCore.Mvc.RazorPages;
+
+namespace Website.Pages
+{
+    public class CartModel : PageModel
+    {
+        public void OnGet()
+        {
+        }
+    }
+}

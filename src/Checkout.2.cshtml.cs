@@ -1,0 +1,13 @@
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.AspNetCore.Mvc.RazorPages;
+using Microsoft.Extensions.Configuration;
+using System.ComponentModel.DataAnnotations;
+using Stripe;
+using Microsoft.AspNetCore.Http;
+
+namespace Website.Pages
+{
+    public class CheckoutModel : PageModel
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using Microsoft.AspNetCore.Mvc.RazorPages;
+
+namespace Website.Pages
+{
+    public class TermsOfUseModel : PageModel
+    {
+        public void OnGet()
+        {
+        }
+    }
+}
