@@ -10,7 +10,7 @@ using OfficeOpenXml;
 namespace Website.Pages;
 
 [IgnoreAntiforgeryToken]
-public class CheckoutModel : PageModel
+public partial class CheckoutModel : PageModel
 {
     private readonly IConfiguration _configuration;
     private readonly ILogger<CheckoutModel> _logger;

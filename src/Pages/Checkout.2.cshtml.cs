@@ -7,7 +7,7 @@ using Microsoft.AspNetCore.Http;
 
 namespace Website.Pages
 {
-    public class CheckoutModel : PageModel
+    public partial class CheckoutModel : PageModel
     {
     }
 }

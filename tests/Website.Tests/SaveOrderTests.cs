@@ -1,0 +1,50 @@
+using System.Net;
+using System.Net.Http.Json;
+using System.Text;
+using System.Text.Json;
+
+namespace Website.Tests;
+
+public class SaveOrderTests : IDisposable
+{
+    private readonly SiteFactory site = new();
+
+    public void Dispose() => site.Dispose();
+
+    /// <summary>An order as Checkout.cshtml posts it.</summary>
+    public static object Order(string fullName = "Ana Cruz", string shippingAddress = "1 Main St", string billingAddress = "1 Main St") => new
+    {
+        fullName,
+        phoneNumber = "555-0100",
+        email = "ana@example.com",
+        shippingAddress,
+        billingAddress,
+        paymentMethod = "Facebook Messenger",
+        region = "US",
+        products = new[]
+        {
+            new { name = "Blue Bottle", price = 49.5m, quantity = 2 },
+            new { name = "Red Bottle", price = 20m, quantity = 1 }
+        }
+    };
+
+    [Fact]
+    public async Task PostedOrderIsSavedIntoAWorkbook()
+    {
+        var response = await site.CreateClient().PostAsJsonAsync("/SaveOrder", Order());
+
+        var body = await response.Content.ReadFromJsonAsync<JsonElement>();
+        Assert.True(body.GetProperty("success").GetBoolean());
+        Assert.Matches("^[0-9A-F]{32}$", body.GetProperty("orderId").GetString());
+        Assert.Single(Directory.GetFiles(site.ContentRoot, "*.xlsx", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public async Task BodyThatIsNotJsonIsRefused()
+    {
+        var response = await site.CreateClient().PostAsync("/SaveOrder", new StringContent("not json", Encoding.UTF8, "application/json"));
+
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("Invalid order data format", await response.Content.ReadAsStringAsync());
+    }
+}
