@@ -81,20 +81,18 @@ namespace Website.Pages
                             var allOrders = new List<(int rowNumber, OrderViewModel order)>();
                             for (int row = 2; row <= worksheet.Dimension.End.Row; row++)
                             {
-                                var fullName = worksheet.Cells[row, 1].Value?.ToString() ?? "";
+                                var fullName = worksheet.Cells[row, 3].Value?.ToString() ?? "";
                                 if (!string.IsNullOrWhiteSpace(fullName))
                                 {
                                     allOrders.Add((row, new OrderViewModel
                                     {
                                         FullName = fullName,
-                                        PhoneNumber = worksheet.Cells[row, 2].Value?.ToString() ?? "",
-                                        Date = worksheet.Cells[row, 3].Value?.ToString() ?? "",
-                                        Product = worksheet.Cells[row, 4].Value?.ToString() ?? "",
-                                        Address = worksheet.Cells[row, 5].Value?.ToString() ?? "",
-                                        Quantity = worksheet.Cells[row, 6].Value?.ToString() ?? "",
-                                        Price = worksheet.Cells[row, 7].Value?.ToString() ?? "",
-                                        TotalAmount = worksheet.Cells[row, 8].Value?.ToString() ?? "",
-                                        Status = worksheet.Cells[row, 9].Value?.ToString() ?? "Pending"
+                                        PhoneNumber = worksheet.Cells[row, 4].Value?.ToString() ?? "",
+                                        Date = worksheet.Cells[row, 2].Text,
+                                        Product = worksheet.Cells[row, 9].Value?.ToString() ?? "",
+                                        Address = worksheet.Cells[row, 7].Value?.ToString() ?? "",
+                                        TotalAmount = worksheet.Cells[row, 10].Value?.ToString() ?? "",
+                                        Status = worksheet.Cells[row, 12].Value?.ToString() ?? "Pending"
                                     }));
                                 }
                             }
@@ -200,20 +198,18 @@ namespace Website.Pages
                             var allOrders = new List<(int rowNumber, OrderViewModel order)>();
                             for (int row = 2; row <= worksheet.Dimension.End.Row; row++)
                             {
-                                var fullName = worksheet.Cells[row, 1].Value?.ToString() ?? "";
+                                var fullName = worksheet.Cells[row, 3].Value?.ToString() ?? "";
                                 if (!string.IsNullOrWhiteSpace(fullName))
                                 {
                                     allOrders.Add((row, new OrderViewModel
                                     {
                                         FullName = fullName,
-                                        PhoneNumber = worksheet.Cells[row, 2].Value?.ToString() ?? "",
-                                        Date = worksheet.Cells[row, 3].Value?.ToString() ?? "",
-                                        Product = worksheet.Cells[row, 4].Value?.ToString() ?? "",
-                                        Address = worksheet.Cells[row, 5].Value?.ToString() ?? "",
-                                        Quantity = worksheet.Cells[row, 6].Value?.ToString() ?? "",
-                                        Price = worksheet.Cells[row, 7].Value?.ToString() ?? "",
-                                        TotalAmount = worksheet.Cells[row, 8].Value?.ToString() ?? "",
-                                        Status = worksheet.Cells[row, 9].Value?.ToString() ?? "Pending"
+                                        PhoneNumber = worksheet.Cells[row, 4].Value?.ToString() ?? "",
+                                        Date = worksheet.Cells[row, 2].Text,
+                                        Product = worksheet.Cells[row, 9].Value?.ToString() ?? "",
+                                        Address = worksheet.Cells[row, 7].Value?.ToString() ?? "",
+                                        TotalAmount = worksheet.Cells[row, 10].Value?.ToString() ?? "",
+                                        Status = worksheet.Cells[row, 12].Value?.ToString() ?? "Pending"
                                     }));
                                 }
                             }
@@ -225,7 +221,7 @@ namespace Website.Pages
                             if (request.RowIndex >= 0 && request.RowIndex < allOrders.Count)
                             {
                                 var actualRowNumber = allOrders[request.RowIndex].rowNumber;
-                                worksheet.Cells[actualRowNumber, 9].Value = "Complete";
+                                worksheet.Cells[actualRowNumber, 12].Value = "Complete";
                             }
                             else
                             {
@@ -314,20 +310,18 @@ namespace Website.Pages
                             var allOrders = new List<(int rowNumber, OrderViewModel order)>();
                             for (int row = 2; row <= worksheet.Dimension.End.Row; row++)
                             {
-                                var fullName = worksheet.Cells[row, 1].Value?.ToString() ?? "";
+                                var fullName = worksheet.Cells[row, 3].Value?.ToString() ?? "";
                                 if (!string.IsNullOrWhiteSpace(fullName))
                                 {
                                     allOrders.Add((row, new OrderViewModel
                                     {
                                         FullName = fullName,
-                                        PhoneNumber = worksheet.Cells[row, 2].Value?.ToString() ?? "",
-                                        Date = worksheet.Cells[row, 3].Value?.ToString() ?? "",
-                                        Product = worksheet.Cells[row, 4].Value?.ToString() ?? "",
-                                        Address = worksheet.Cells[row, 5].Value?.ToString() ?? "",
-                                        Quantity = worksheet.Cells[row, 6].Value?.ToString() ?? "",
-                                        Price = worksheet.Cells[row, 7].Value?.ToString() ?? "",
-                                        TotalAmount = worksheet.Cells[row, 8].Value?.ToString() ?? "",
-                                        Status = worksheet.Cells[row, 9].Value?.ToString() ?? "Pending"
+                                        PhoneNumber = worksheet.Cells[row, 4].Value?.ToString() ?? "",
+                                        Date = worksheet.Cells[row, 2].Text,
+                                        Product = worksheet.Cells[row, 9].Value?.ToString() ?? "",
+                                        Address = worksheet.Cells[row, 7].Value?.ToString() ?? "",
+                                        TotalAmount = worksheet.Cells[row, 10].Value?.ToString() ?? "",
+                                        Status = worksheet.Cells[row, 12].Value?.ToString() ?? "Pending"
                                     }));
                                 }
                             }
@@ -339,7 +333,7 @@ namespace Website.Pages
                             if (request.RowIndex >= 0 && request.RowIndex < allOrders.Count)
                             {
                                 var actualRowNumber = allOrders[request.RowIndex].rowNumber;
-                                worksheet.Cells[actualRowNumber, 9].Value = "Canceled";
+                                worksheet.Cells[actualRowNumber, 12].Value = "Canceled";
                             }
                             else
                             {
@@ -511,15 +505,13 @@ namespace Website.Pages
 
                             for (int row = 2; row <= rowCount; row++)
                             {
-                                var fullName = worksheet.Cells[row, 1].Value?.ToString() ?? "";
-                                var phoneNumber = worksheet.Cells[row, 2].Value?.ToString() ?? "";
-                                var date = worksheet.Cells[row, 3].Value?.ToString() ?? "";
-                                var product = worksheet.Cells[row, 4].Value?.ToString() ?? "";
-                                var address = worksheet.Cells[row, 5].Value?.ToString() ?? "";
-                                var quantity = worksheet.Cells[row, 6].Value?.ToString() ?? "";
-                                var price = worksheet.Cells[row, 7].Value?.ToString() ?? "";
-                                var totalAmount = worksheet.Cells[row, 8].Value?.ToString() ?? "";
-                                var status = worksheet.Cells[row, 9].Value?.ToString() ?? "Pending";
+                                var fullName = worksheet.Cells[row, 3].Value?.ToString() ?? "";
+                                var phoneNumber = worksheet.Cells[row, 4].Value?.ToString() ?? "";
+                                var date = worksheet.Cells[row, 2].Text;
+                                var product = worksheet.Cells[row, 9].Value?.ToString() ?? "";
+                                var address = worksheet.Cells[row, 7].Value?.ToString() ?? "";
+                                var totalAmount = worksheet.Cells[row, 10].Value?.ToString() ?? "";
+                                var status = worksheet.Cells[row, 12].Value?.ToString() ?? "Pending";
 
                                 // Only add rows with data (skip empty rows)
                                 if (!string.IsNullOrWhiteSpace(fullName))
@@ -531,8 +523,6 @@ namespace Website.Pages
                                         Date = date,
                                         Product = product,
                                         Address = address,
-                                        Quantity = quantity,
-                                        Price = price,
                                         TotalAmount = totalAmount,
                                         Status = status
                                     });

@@ -44,7 +44,7 @@ namespace Website.Pages
                 _logger.LogInformation("Received order: FullName='{FullName}', Payment='{Payment}', Products={Count}", 
                     orderData.FullName, orderData.PaymentMethod, orderData.Products?.Count ?? 0);
 
-                var excelPath = Path.Combine(_environment.ContentRootPath, "wwwroot", "data", "orders.xlsx");
+                var excelPath = Path.Combine(_environment.ContentRootPath, "App_Data", "sample.xlsx");
                 var directory = Path.GetDirectoryName(excelPath);
                 
                 if (!Directory.Exists(directory))
@@ -111,7 +111,7 @@ namespace Website.Pages
                             var headers = new[]
                             {
                                 "Order Number", "Date", "Full Name", "Phone Number", "Email", "Billing Address", 
-                                "Shipping Address", "Payment Method", "Products", "Total Amount", "Region"
+                                "Shipping Address", "Payment Method", "Products", "Total Amount", "Region", "Status"
                             };
 
                             for (int i = 0; i < headers.Length; i++)
@@ -172,8 +172,8 @@ namespace Website.Pages
                         }
                         else if (!string.IsNullOrEmpty(orderData.BillingAddress))
                         {
-                            billingAddress = orderData.ShippingAddress.Trim();
-                            shippingAddress = orderData.BillingAddress.Trim();
+                            billingAddress = orderData.BillingAddress.Trim();
+                            shippingAddress = orderData.ShippingAddress.Trim();
                         }
                         else
                         {

@@ -2,6 +2,7 @@ using System.Net;
 using System.Net.Http.Json;
 using System.Text;
 using System.Text.Json;
+using OfficeOpenXml;
 
 namespace Website.Tests;
 
@@ -46,5 +47,32 @@ public class SaveOrderTests : IDisposable
 
         Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
         Assert.Contains("Invalid order data format", await response.Content.ReadAsStringAsync());
+    }
+
+    private async Task<ExcelRange> SavedRowAsync(object order)
+    {
+        await site.CreateClient().PostAsJsonAsync("/SaveOrder", order);
+        var package = new ExcelPackage(new FileInfo(Path.Combine(site.ContentRoot, "App_Data", "sample.xlsx")));
+        return package.Workbook.Worksheets["Orders"].Cells;
+    }
+
+    [Fact]
+    public async Task BillingLinesOfTheShippingTextGoToTheBillingColumn()
+    {
+        var cells = await SavedRowAsync(Order(shippingAddress: "1 Ship St\nBILLING: 2 Bill Ave\n3 Ship Rd", billingAddress: ""));
+
+        Assert.Equal("2 Bill Ave", cells[2, 6].Text);
+        Assert.Equal("1 Ship St\n3 Ship Rd", cells[2, 7].Text);
+    }
+
+    [Fact]
+    public async Task EachAddressLandsInItsOwnColumnAndTheTotalIsSummed()
+    {
+        var cells = await SavedRowAsync(Order(shippingAddress: "1 Ship St", billingAddress: "2 Bill Ave"));
+
+        Assert.Equal("2 Bill Ave", cells[2, 6].Text);
+        Assert.Equal("1 Ship St", cells[2, 7].Text);
+        Assert.Equal(119d, cells[2, 10].Value);
+        Assert.Equal("Status", cells[1, 12].Text);
     }
 }

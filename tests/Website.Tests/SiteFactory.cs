@@ -1,3 +1,6 @@
+using System.Net.Http.Json;
+using System.Text.Json;
+using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 
@@ -28,5 +31,27 @@ public class SiteFactory : WebApplicationFactory<Program>
         {
             Directory.Delete(ContentRoot, recursive: true);
         }
+    }
+}
+
+public static class SiteClient
+{
+    /// <summary>Signs in through the AdminLogin form, with the antiforgery token of its GET, as a browser does.</summary>
+    public static async Task<HttpResponseMessage> SignInAsync(this HttpClient client, string username = "YOUR_ADMIN_USERNAME", string password = "YOUR_ADMIN_PASSWORD")
+    {
+        var form = await client.GetStringAsync("/AdminLogin");
+        var token = Regex.Match(form, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        return await client.PostAsync("/AdminLogin", new FormUrlEncodedContent(new Dictionary<string, string>
+        {
+            ["username"] = username,
+            ["password"] = password,
+            ["__RequestVerificationToken"] = token
+        }));
+    }
+
+    public static async Task<JsonElement> PostJsonAsync(this HttpClient client, string url, object body)
+    {
+        var response = await client.PostAsJsonAsync(url, body);
+        return await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 }
