@@ -91,6 +91,7 @@ public partial class CheckoutModel : PageModel
             var baseUrl = mode == "live" 
                 ? "https://api-m.paypal.com" 
                 : "https://api-m.sandbox.paypal.com";
+            baseUrl = _configuration["PaymentSettings:PayPal:BaseUrl"] ?? baseUrl;
 
             // Get PayPal access token
             using var httpClient = new HttpClient();
@@ -240,6 +241,7 @@ public partial class CheckoutModel : PageModel
             var baseUrl = mode == "live" 
                 ? "https://api-m.paypal.com" 
                 : "https://api-m.sandbox.paypal.com";
+            baseUrl = _configuration["PaymentSettings:PayPal:BaseUrl"] ?? baseUrl;
 
             // Get PayPal access token
             using var httpClient = new HttpClient();
