@@ -13,13 +13,15 @@ namespace Website.Pages;
 public partial class CheckoutModel : PageModel
 {
     private readonly IConfiguration _configuration;
+    private readonly IWebHostEnvironment _environment;
     private readonly ILogger<CheckoutModel> _logger;
 
     public string StripePublishableKey { get; set; } = string.Empty;
 
-    public CheckoutModel(IConfiguration configuration, ILogger<CheckoutModel> logger)
+    public CheckoutModel(IConfiguration configuration, IWebHostEnvironment environment, ILogger<CheckoutModel> logger)
     {
         _configuration = configuration;
+        _environment = environment;
         _logger = logger;
         
         // Configure Stripe API key
@@ -275,6 +277,7 @@ public partial class CheckoutModel : PageModel
                     if (!string.IsNullOrEmpty(storedData))
                     {
                         var request = JsonSerializer.Deserialize<PayPalOrderRequest>(storedData);
+                        await SaveOrderToExcel(request!);
                         
                         HttpContext.Session.Remove($"PayPalOrder_{token}");
                         
@@ -292,9 +295,35 @@ public partial class CheckoutModel : PageModel
         }
     }
 
-    private Task SaveOrderToExcel(object orderData)
+    private async Task SaveOrderToExcel(object orderData)
     {
-        return Task.CompletedTask;
+        var order = (PayPalOrderRequest)orderData;
+        var excelPath = Path.Combine(_environment.ContentRootPath, "App_Data", "sample.xlsx");
+        Directory.CreateDirectory(Path.GetDirectoryName(excelPath)!);
+
+        using var package = new ExcelPackage(new FileInfo(excelPath));
+        var worksheet = package.Workbook.Worksheets["Orders"];
+        if (worksheet == null)
+        {
+            worksheet = package.Workbook.Worksheets.Add("Orders");
+            worksheet.Cells[1, 1].LoadFromArrays(new[] { new object[] { "Order Number", "Date", "Full Name", "Phone Number", "Email",
+                "Billing Address", "Shipping Address", "Payment Method", "Products", "Total Amount", "Region", "Status" } });
+        }
+
+        int nextRow = (worksheet.Dimension?.Rows ?? 1) + 1;
+        worksheet.Cells[nextRow, 1].Value = Guid.NewGuid().ToString("N").ToUpper();
+        worksheet.Cells[nextRow, 2].Value = DateTime.UtcNow;
+        worksheet.Cells[nextRow, 2].Style.Numberformat.Format = "yyyy-mm-dd hh:mm:ss";
+        worksheet.Cells[nextRow, 3].Value = order.FullName;
+        worksheet.Cells[nextRow, 4].Value = order.PhoneNumber;
+        worksheet.Cells[nextRow, 5].Value = order.Email;
+        worksheet.Cells[nextRow, 6].Value = order.BillingAddress;
+        worksheet.Cells[nextRow, 7].Value = order.ShippingAddress;
+        worksheet.Cells[nextRow, 8].Value = "PayPal";
+        worksheet.Cells[nextRow, 9].Value = string.Join(", ", order.Products.Select(p => $"{p.Name} (x{p.Quantity}) - ${p.Price:F2}"));
+        worksheet.Cells[nextRow, 10].Value = order.TotalAmount;
+
+        await package.SaveAsync();
     }
 }
 

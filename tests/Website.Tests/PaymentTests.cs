@@ -1,6 +1,7 @@
 using System.Net;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Mvc.Testing;
+using OfficeOpenXml;
 
 namespace Website.Tests;
 
@@ -97,9 +98,14 @@ public class PaymentTests : IAsyncLifetime
         Assert.Equal($"{standIn.Urls.First()}/checkoutnow?token={orderId}", order.GetProperty("approveUrl").GetString());
 
         Assert.Equal("/Checkout?error=Payment was not completed", await RedirectOfPayPalReturnAsync($"&token={orderId}"));
+        var workbook = new FileInfo(Path.Combine(site.ContentRoot, "App_Data", "sample.xlsx"));
+        Assert.False(workbook.Exists);
 
         using var buyer = new HttpClient();
         (await buyer.PostAsync($"{standIn.Urls.First()}/stand-in/approve/{orderId}", null)).EnsureSuccessStatusCode();
         Assert.Equal($"/Checkout?success=paypal&orderId={orderId}", await RedirectOfPayPalReturnAsync($"&token={orderId}"));
+        var cells = new ExcelPackage(workbook).Workbook.Worksheets["Orders"].Cells;
+        Assert.Equal(["Ana Cruz", "PayPal", "Blue Bottle (x2) - $49.50", "99"], new[] { 3, 8, 9, 10 }.Select(column => cells[2, column].Text));
+        Assert.Null(cells[3, 3].Value);
     }
 }
