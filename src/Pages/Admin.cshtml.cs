@@ -7,7 +7,7 @@ using Microsoft.Extensions.Logging;
 
 namespace Website.Pages
 {
-    [IgnoreAntiforgeryToken]
+    [AutoValidateAntiforgeryToken]
     public class AdminModel : PageModel
     {
         private readonly IWebHostEnvironment _environment;
@@ -50,6 +50,7 @@ namespace Website.Pages
 
             try
             {
+                using var workbookWriter = await OrderWorkbook.LockAsync();
                 var excelPath = Path.Combine(_environment.ContentRootPath, "App_Data", "sample.xlsx");
                 var fileInfo = new FileInfo(excelPath);
                 
@@ -64,6 +65,7 @@ namespace Website.Pages
                 int maxRetries = 3;
                 int retryDelay = 500;
                 bool success = false;
+                int deletedCount = 0;
 
                 for (int attempt = 1; attempt <= maxRetries; attempt++)
                 {
@@ -116,6 +118,7 @@ namespace Website.Pages
                             {
                                 worksheet.DeleteRow(actualRow);
                             }
+                            deletedCount = actualRowsDescending.Count;
 
                             using (var fileStream = new FileStream(excelPath, FileMode.Create, FileAccess.Write, FileShare.ReadWrite))
                             {
@@ -145,7 +148,7 @@ namespace Website.Pages
 
                 if (success)
                 {
-                    return new JsonResult(new { success = true, message = $"{sortedIndices.Count} order(s) deleted successfully." });
+                    return new JsonResult(new { success = true, message = $"{deletedCount} order(s) deleted successfully." });
                 }
                 else
                 {
@@ -170,6 +173,7 @@ namespace Website.Pages
 
             try
             {
+                using var workbookWriter = await OrderWorkbook.LockAsync();
                 var excelPath = Path.Combine(_environment.ContentRootPath, "App_Data", "sample.xlsx");
                 var fileInfo = new FileInfo(excelPath);
                 
@@ -281,6 +285,7 @@ namespace Website.Pages
 
             try
             {
+                using var workbookWriter = await OrderWorkbook.LockAsync();
                 var excelPath = Path.Combine(_environment.ContentRootPath, "App_Data", "sample.xlsx");
                 var fileInfo = new FileInfo(excelPath);
                 
@@ -394,6 +399,7 @@ namespace Website.Pages
 
             try
             {
+                using var workbookWriter = await OrderWorkbook.LockAsync();
                 var excelPath = Path.Combine(_environment.ContentRootPath, "App_Data", "sample.xlsx");
                 var fileInfo = new FileInfo(excelPath);
                 

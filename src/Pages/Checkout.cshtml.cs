@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.RazorPages;
 using Microsoft.Extensions.Configuration;
 using Stripe;
+using System.Globalization;
 using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json;
@@ -88,6 +89,18 @@ public partial class CheckoutModel : PageModel
             {
                 return new JsonResult(new { success = false, error = "PayPal is not configured" });
             }
+
+            // Each product is priced from the catalogue, whatever price the cart sent, and the total is theirs
+            foreach (var product in request.Products)
+            {
+                var price = ProductCatalog.PriceOf(_configuration, product.Name);
+                if (price == null)
+                {
+                    return new JsonResult(new { success = false, error = $"No price is set for {product.Name}." });
+                }
+                product.Price = price.Value;
+            }
+            request.TotalAmount = request.Products.Sum(p => p.Price * p.Quantity);
 
             // Determine PayPal API base URL
             var baseUrl = mode == "live" 
@@ -260,6 +273,7 @@ public partial class CheckoutModel : PageModel
             // Capture the order
             httpClient.DefaultRequestHeaders.Clear();
             httpClient.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", accessToken);
+            httpClient.DefaultRequestHeaders.Add("Prefer", "return=representation");
 
             var captureContentBody = new StringContent(string.Empty, Encoding.UTF8, "application/json");
             var captureResponse = await httpClient.PostAsync($"{baseUrl}/v2/checkout/orders/{token}/capture", captureContentBody);
@@ -283,6 +297,10 @@ public partial class CheckoutModel : PageModel
                         
                         return RedirectToPage("/Checkout", new { success = "paypal", orderId = token });
                     }
+
+                    // The session can end while the buyer is at PayPal: the captured order itself still holds what was ordered
+                    await SaveOrderToExcel(CapturedOrder(captureDoc.RootElement));
+                    return RedirectToPage("/Checkout", new { success = "paypal", orderId = token });
                 }
             }
 
@@ -301,6 +319,7 @@ public partial class CheckoutModel : PageModel
         var excelPath = Path.Combine(_environment.ContentRootPath, "App_Data", "sample.xlsx");
         Directory.CreateDirectory(Path.GetDirectoryName(excelPath)!);
 
+        using var workbookWriter = await OrderWorkbook.LockAsync();
         using var package = new ExcelPackage(new FileInfo(excelPath));
         var worksheet = package.Workbook.Worksheets["Orders"];
         if (worksheet == null)
@@ -324,6 +343,24 @@ public partial class CheckoutModel : PageModel
         worksheet.Cells[nextRow, 10].Value = order.TotalAmount;
 
         await package.SaveAsync();
+    }
+
+    /// <summary>The order as PayPal's full representation of the capture holds it: what CreatePayPalOrder sent.</summary>
+    private static PayPalOrderRequest CapturedOrder(JsonElement capture)
+    {
+        var unit = capture.GetProperty("purchase_units")[0];
+        return new PayPalOrderRequest
+        {
+            FullName = unit.GetProperty("custom_id").GetString() ?? string.Empty,
+            ShippingAddress = unit.GetProperty("shipping").GetProperty("address").GetProperty("address_line_1").GetString() ?? string.Empty,
+            Products = unit.GetProperty("items").EnumerateArray().Select(item => new ProductItem
+            {
+                Name = item.GetProperty("name").GetString() ?? string.Empty,
+                Price = decimal.Parse(item.GetProperty("unit_amount").GetProperty("value").GetString()!, CultureInfo.InvariantCulture),
+                Quantity = int.Parse(item.GetProperty("quantity").GetString()!, CultureInfo.InvariantCulture)
+            }).ToList(),
+            TotalAmount = decimal.Parse(unit.GetProperty("amount").GetProperty("value").GetString()!, CultureInfo.InvariantCulture)
+        };
     }
 }
 

@@ -9,11 +9,13 @@ namespace Website.Pages
     [IgnoreAntiforgeryToken]
     public class SaveOrderModel : PageModel
     {
+        private readonly IConfiguration _configuration;
         private readonly IWebHostEnvironment _environment;
         private readonly ILogger<SaveOrderModel> _logger;
 
-        public SaveOrderModel(IWebHostEnvironment environment, ILogger<SaveOrderModel> logger)
+        public SaveOrderModel(IConfiguration configuration, IWebHostEnvironment environment, ILogger<SaveOrderModel> logger)
         {
+            _configuration = configuration;
             _environment = environment;
             _logger = logger;
             ExcelPackage.LicenseContext = LicenseContext.Commercial;
@@ -44,6 +46,17 @@ namespace Website.Pages
                 _logger.LogInformation("Received order: FullName='{FullName}', Payment='{Payment}', Products={Count}", 
                     orderData.FullName, orderData.PaymentMethod, orderData.Products?.Count ?? 0);
 
+                // Each product is priced from the catalogue, whatever price the cart sent
+                foreach (var product in orderData.Products)
+                {
+                    var price = ProductCatalog.PriceOf(_configuration, product.Name);
+                    if (price == null)
+                    {
+                        return BadRequest(new { success = false, message = $"No price is set for {product.Name}." });
+                    }
+                    product.Price = price.Value;
+                }
+
                 var excelPath = Path.Combine(_environment.ContentRootPath, "App_Data", "sample.xlsx");
                 var directory = Path.GetDirectoryName(excelPath);
                 
@@ -52,6 +65,7 @@ namespace Website.Pages
                     Directory.CreateDirectory(directory!);
                 }
 
+                using var workbookWriter = await OrderWorkbook.LockAsync();
                 FileInfo fileInfo = new FileInfo(excelPath);
                 bool fileExists = fileInfo.Exists;
 

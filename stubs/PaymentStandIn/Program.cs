@@ -1,9 +1,11 @@
 // Stand-in for the Stripe and PayPal APIs that CheckoutModel's payment handlers call, billing services that cannot be
 // reached here. It answers only those calls and takes no payment: a PaymentIntent waits for a payment method, and a
 // PayPal order is approved only by a test's own call to POST /stand-in/approve/{id}, as a buyer would at PayPal.
+// A capture asked for with Prefer: return=representation answers the order's purchase units as they were created.
 using System.Collections.Concurrent;
 using System.Net.Http.Headers;
 using System.Text;
+using System.Text.Json.Nodes;
 
 namespace PaymentStandIn;
 
@@ -16,6 +18,7 @@ public static class Program
         var app = WebApplication.CreateBuilder(args).Build();
         var accessTokens = new ConcurrentDictionary<string, bool>();
         var approvedOrders = new ConcurrentDictionary<string, bool>();
+        var createdOrders = new ConcurrentDictionary<string, JsonNode?>();
 
         bool IsIssued(HttpRequest request) => accessTokens.ContainsKey(Credential(request, "Bearer") ?? string.Empty);
 
@@ -56,7 +59,7 @@ public static class Program
         });
 
         // PayPal: create an order, to be approved by the buyer
-        app.MapPost("/v2/checkout/orders", (HttpRequest request) =>
+        app.MapPost("/v2/checkout/orders", async (HttpRequest request) =>
         {
             if (!IsIssued(request))
             {
@@ -65,6 +68,7 @@ public static class Program
 
             var id = NewId()[..17].ToUpperInvariant();
             approvedOrders[id] = false;
+            createdOrders[id] = (await JsonNode.ParseAsync(request.Body))?["purchase_units"];
             var approveUrl = $"{request.Scheme}://{request.Host}/checkoutnow?token={id}";
             return Results.Json(new { id, status = "CREATED", links = new[] { new { rel = "approve", href = approveUrl, method = "GET" } } }, statusCode: 201);
         });
@@ -84,7 +88,9 @@ public static class Program
                 return Results.Json(new { name = "UNPROCESSABLE_ENTITY", details = new[] { new { issue = "ORDER_NOT_APPROVED" } } }, statusCode: 422);
             }
 
-            return Results.Json(new { id, status = "COMPLETED" }, statusCode: 201);
+            return request.Headers["Prefer"] == "return=representation"
+                ? Results.Json(new { id, status = "COMPLETED", purchase_units = createdOrders[id] }, statusCode: 201)
+                : Results.Json(new { id, status = "COMPLETED" }, statusCode: 201);
         });
 
         // For tests alone: approve an order, as a buyer would at PayPal

@@ -1,4 +1,5 @@
 using System.Net;
+using System.Net.Http.Json;
 using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace Website.Tests;
@@ -83,6 +84,8 @@ public class AdminTests : IDisposable
     {
         var client = site.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
         await client.PostJsonAsync("/SaveOrder", SaveOrderTests.Order());
+        // The pages' antiforgery token, but no admin session
+        await client.SignInAsync(password: "wrong");
 
         foreach (var handler in new[] { "CompleteOrder", "CancelOrder", "DeleteRows", "ClearAll" })
         {
@@ -93,6 +96,21 @@ public class AdminTests : IDisposable
         var response = await client.GetAsync("/Admin");
         Assert.Equal(HttpStatusCode.Redirect, response.StatusCode);
         Assert.Equal("/AdminLogin", response.Headers.Location!.OriginalString);
+    }
+
+    [Fact]
+    public async Task APostWithoutTheAdminPagesTokenChangesNothing()
+    {
+        var client = await AdminWithOrdersAsync("Ana Cruz");
+        client.DefaultRequestHeaders.Remove("RequestVerificationToken");
+
+        foreach (var handler in new[] { "DeleteRows", "ClearAll" })
+        {
+            var response = await client.PostAsJsonAsync($"/Admin?handler={handler}", new { rowIndices = new[] { 0 } });
+            Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        }
+
+        Assert.Equal(["Ana Cruz"], await ShownNamesAsync(client, "Ana Cruz"));
     }
 
     [Fact]

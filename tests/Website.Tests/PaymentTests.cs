@@ -36,6 +36,7 @@ public class PaymentTests : IAsyncLifetime
         client = site.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
     }
 
+    /// <summary>An order from a cart filled before Blue Bottle's price rose to the catalogue's 49.50.</summary>
     private static readonly object PayPalOrder = new
     {
         fullName = "Ana Cruz",
@@ -43,8 +44,8 @@ public class PaymentTests : IAsyncLifetime
         phoneNumber = "555-0100",
         shippingAddress = "1 Main St",
         billingAddress = "1 Main St",
-        products = new[] { new { name = "Blue Bottle", price = 49.5m, quantity = 2 } },
-        totalAmount = 99m
+        products = new[] { new { name = "Blue Bottle", price = 40m, quantity = 2 } },
+        totalAmount = 80m
     };
 
     private async Task<string> RedirectOfPayPalReturnAsync(string query)
@@ -107,5 +108,21 @@ public class PaymentTests : IAsyncLifetime
         var cells = new ExcelPackage(workbook).Workbook.Worksheets["Orders"].Cells;
         Assert.Equal(["Ana Cruz", "PayPal", "Blue Bottle (x2) - $49.50", "99"], new[] { 3, 8, 9, 10 }.Select(column => cells[2, column].Text));
         Assert.Null(cells[3, 3].Value);
+    }
+
+    [Fact]
+    public async Task PayPalReturnInANewSessionStillSavesTheCapturedOrder()
+    {
+        Configure(payPal: true);
+        var orderId = (await client.PostJsonAsync("/Checkout?handler=CreatePayPalOrder", PayPalOrder)).GetProperty("orderId").GetString()!;
+        using var buyer = new HttpClient();
+        (await buyer.PostAsync($"{standIn.Urls.First()}/stand-in/approve/{orderId}", null)).EnsureSuccessStatusCode();
+
+        // The session ended while the buyer was at PayPal
+        client = site.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+        Assert.Equal($"/Checkout?success=paypal&orderId={orderId}", await RedirectOfPayPalReturnAsync($"&token={orderId}"));
+        var cells = new ExcelPackage(new FileInfo(Path.Combine(site.ContentRoot, "App_Data", "sample.xlsx"))).Workbook.Worksheets["Orders"].Cells;
+        Assert.Equal(["Ana Cruz", "1 Main St", "PayPal", "Blue Bottle (x2) - $49.50", "99"], new[] { 3, 7, 8, 9, 10 }.Select(column => cells[2, column].Text));
     }
 }

@@ -49,11 +49,13 @@ public class SaveOrderTests : IDisposable
         Assert.Contains("Invalid order data format", await response.Content.ReadAsStringAsync());
     }
 
+    private ExcelRange SavedCells() =>
+        new ExcelPackage(new FileInfo(Path.Combine(site.ContentRoot, "App_Data", "sample.xlsx"))).Workbook.Worksheets["Orders"].Cells;
+
     private async Task<ExcelRange> SavedRowAsync(object order)
     {
         await site.CreateClient().PostAsJsonAsync("/SaveOrder", order);
-        var package = new ExcelPackage(new FileInfo(Path.Combine(site.ContentRoot, "App_Data", "sample.xlsx")));
-        return package.Workbook.Worksheets["Orders"].Cells;
+        return SavedCells();
     }
 
     [Fact]
@@ -74,5 +76,42 @@ public class SaveOrderTests : IDisposable
         Assert.Equal("1 Ship St", cells[2, 7].Text);
         Assert.Equal(119d, cells[2, 10].Value);
         Assert.Equal("Status", cells[1, 12].Text);
+    }
+
+    [Fact]
+    public async Task TheCatalogueNotTheCartPricesTheOrder()
+    {
+        // The price went up after the shopper put the bottles in the cart
+        site.Settings["ProductPrices:Blue_Bottle.png"] = "55";
+
+        var cells = await SavedRowAsync(Order());
+
+        Assert.Equal("Blue Bottle (x2) - $55.00, Red Bottle (x1) - $20.00", cells[2, 9].Text);
+        Assert.Equal(130d, cells[2, 10].Value);
+    }
+
+    [Fact]
+    public async Task AProductWithNoPriceIsRefused()
+    {
+        site.Settings.Remove("ProductPrices:Red_Bottle.png");
+
+        var response = await site.CreateClient().PostAsJsonAsync("/SaveOrder", Order());
+
+        Assert.Equal(HttpStatusCode.BadRequest, response.StatusCode);
+        Assert.Contains("No price is set for Red Bottle.", await response.Content.ReadAsStringAsync());
+        Assert.Empty(Directory.GetFiles(site.ContentRoot, "*.xlsx", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public async Task OrdersPostedAtOnceAreAllSaved()
+    {
+        // Off the test's own context, the site serves requests side by side, as it does when started
+        var client = await Task.Run(() => site.CreateClient());
+        var names = Enumerable.Range(1, 10).Select(number => $"Shopper {number}").ToList();
+
+        await Task.WhenAll(names.Select(name => client.PostJsonAsync("/SaveOrder", Order(name))));
+
+        var cells = SavedCells();
+        Assert.Equal(names.Order(), Enumerable.Range(2, 10).Select(row => cells[row, 3].Text).Order());
     }
 }

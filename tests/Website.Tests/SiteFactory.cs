@@ -13,7 +13,12 @@ public class SiteFactory : WebApplicationFactory<Program>
 {
     public string ContentRoot { get; } = Directory.CreateTempSubdirectory("website-tests-").FullName;
 
-    public Dictionary<string, string> Settings { get; } = new();
+    /// <summary>The catalogue prices of the products the tests order, by image file name as in appsettings.json.</summary>
+    public Dictionary<string, string> Settings { get; } = new()
+    {
+        ["ProductPrices:Blue_Bottle.png"] = "49.5",
+        ["ProductPrices:Red_Bottle.png"] = "20"
+    };
 
     protected override void ConfigureWebHost(IWebHostBuilder builder)
     {
@@ -36,11 +41,14 @@ public class SiteFactory : WebApplicationFactory<Program>
 
 public static class SiteClient
 {
-    /// <summary>Signs in through the AdminLogin form, with the antiforgery token of its GET, as a browser does.</summary>
+    /// <summary>Signs in through the AdminLogin form, with the antiforgery token of its GET, as a browser does; the token
+    /// then goes with each request, as the Admin page's script sends it.</summary>
     public static async Task<HttpResponseMessage> SignInAsync(this HttpClient client, string username = "YOUR_ADMIN_USERNAME", string password = "YOUR_ADMIN_PASSWORD")
     {
         var form = await client.GetStringAsync("/AdminLogin");
         var token = Regex.Match(form, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+        client.DefaultRequestHeaders.Remove("RequestVerificationToken");
+        client.DefaultRequestHeaders.Add("RequestVerificationToken", token);
         return await client.PostAsync("/AdminLogin", new FormUrlEncodedContent(new Dictionary<string, string>
         {
             ["username"] = username,
