@@ -313,9 +313,8 @@ public partial class CheckoutModel : PageModel
         }
     }
 
-    private async Task SaveOrderToExcel(object orderData)
+    private async Task SaveOrderToExcel(PayPalOrderRequest order)
     {
-        var order = (PayPalOrderRequest)orderData;
         var excelPath = Path.Combine(_environment.ContentRootPath, "App_Data", "sample.xlsx");
         Directory.CreateDirectory(Path.GetDirectoryName(excelPath)!);
 
